@@ -7,7 +7,6 @@ using System.Linq;
 using System.Windows.Forms;
 using ZedGraph;
 
-using ChemistryTools;
 using MassSpectra;
 
 namespace garviRa

@@ -369,12 +369,10 @@ public class udtMassSpectra : SortedDictionary<float, float>, INullable, IBinary
     /// <returns>reduced spectrum</returns>
     public udtMassSpectra removePeaks(IEnumerable<float> masses)
     {
-        int temp;
         foreach (var mass in masses)
         {
-            temp = (int)mass;
-            if (ContainsKey(temp))
-                Remove(temp);
+            if (ContainsKey(mass))
+                Remove(mass);
         }
         return this;
     }
