@@ -244,7 +244,7 @@ ORDER BY v.score";
 			conn.Open();
 			try {
 				spec.time2index = get_RetentionTimeSystem_by_Chromatogram(conn, ChromatogramID, marker, column);
-			}catch(RowNotInTableException){
+			}catch(DataException){
 				spec.time2index = new Dictionary<double, RI_GoldenBook>();
 			}
 			spec.RT = RT;
