@@ -253,7 +253,7 @@ GO
 -- compounds whose name holds the keyword, with their identifier in the given repository
 CREATE PROCEDURE dbo.GetMapManIDs @externalIdentifier varchar(50), @keyword varchar(255)
 AS
-SELECT CASE WHEN c.name = @keyword THEN 100 ELSE 50 END AS score, c.id AS compound, l.value AS identifier
+SELECT CASE WHEN UPPER(c.name) = UPPER(@keyword) THEN 100 ELSE 50 END AS score, c.id AS compound, l.value AS identifier
 FROM Compound AS c INNER JOIN Mapping_Compound_Link AS l ON l.FK_Compound = c.id
 WHERE l.FK_Link_repository = @externalIdentifier AND c.name LIKE '%' + @keyword + '%'
 ORDER BY score DESC, l.value

@@ -4,6 +4,9 @@ using System.Windows.Forms;
 using garviRa;
 using Xunit;
 
+// WinForms controls are made on the test threads, which must not run at once
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 public class PictureTests
 {
     internal static Bitmap Decode(byte[] png)
