@@ -66,31 +66,30 @@ public class RetentionIndexSqlTests
         Assert.InRange(actual.Value, expected - Math.Abs(expected) * 1e-5, expected + Math.Abs(expected) * 1e-5);
     }
 
+    private static void EveryFitting(Db db, Guid method, string column, string marker, Marker[] markers, double scale, double rt, Marker[] deltaMarkers)
+    {
+        // times are the index / scale: every polynomial, the spline, the power law and Van den Dool give scale * t
+        var linear = Linear(db, method, markers, scale);
+        foreach (var fitting in Polynomials.Concat(new[] { "Spline", "Log", "VanDenDool" }))
+            Near(scale * rt, RiChromatogram(db, linear, rt, column, marker, fitting));
+        // Kovats: the index of the markers that bracket rt, on the logarithms of the times
+        double below = markers.Select(m => (double)(int)m).Last(i => i / scale <= rt), above = markers.Select(m => (double)(int)m).First(i => i / scale > rt);
+        Near(below + (above - below) * Math.Log(rt * scale / below) / Math.Log(above / below), RiChromatogram(db, linear, rt, column, marker, "Kovac"));
+        // times ln(index): the exponential fit is e^t
+        var exp = Chromatogram(db, method, markers.Take(3), m => Math.Log((int)m));
+        Near(scale * rt, RiChromatogram(db, exp, Math.Log(scale * rt), column, marker, "Exp"));
+        // the three delta markers at 21, 41 and 81 give a delta of -1, so the adjusted times are 20, 40 and 80
+        var dead = Chromatogram(db, method, deltaMarkers, m => new[] { 21.0, 41.0, 81.0 }[Array.IndexOf(deltaMarkers, m)]);
+        Near(((int)deltaMarkers[0] + (int)deltaMarkers[1]) / 2.0, RiChromatogram(db, dead, 1 + Math.Sqrt(800), column, marker, "Kovac_delta"));
+    }
+
     [Fact]
     public void RiChromatogramForEveryFittingOnAlkanesAndFames()
     {
         using (var db = new Db())
         {
-            // times are the index / 100: every polynomial, the spline, the power law and Van den Dool give 100 * t
-            var alk = Linear(db, Var5, Alkanes, 100);
-            foreach (var fitting in Polynomials.Concat(new[] { "Spline", "Log", "VanDenDool" }))
-                Near(1300, RiChromatogram(db, alk, 13, "VAR5", "ALK", fitting));
-            Near(1200 + 300 * Math.Log(13.0 / 12) / Math.Log(15.0 / 12), RiChromatogram(db, alk, 13, "VAR5", "ALK", "Kovac"));
-            // times ln(index): the exponential fit is e^t
-            var exp = Chromatogram(db, Var5, Alkanes.Take(3), m => Math.Log((int)m));
-            Near(1300, RiChromatogram(db, exp, Math.Log(1300), "VAR5", "ALK", "Exp"));
-            // C12, C15, C18 at 21, 41, 81 give a delta of -1, so the adjusted times are 20, 40, 80
-            var dead = Chromatogram(db, Var5, new[] { Marker.RT_C12, Marker.RT_C15, Marker.RT_C18 }, m => m == Marker.RT_C12 ? 21 : m == Marker.RT_C15 ? 41 : 81);
-            Near(1350, RiChromatogram(db, dead, 1 + Math.Sqrt(800), "VAR5", "ALK", "Kovac_delta"));
-
-            var fame = Linear(db, Mdn35, Fames, 10000);
-            foreach (var fitting in Polynomials.Concat(new[] { "Spline", "Log", "VanDenDool" }))
-                Near(500000, RiChromatogram(db, fame, 50, "MDN35", "FAME", fitting));
-            Near(487220 + 95400 * Math.Log(50 / 48.722) / Math.Log(58.262 / 48.722), RiChromatogram(db, fame, 50, "MDN35", "FAME", "Kovac"));
-            var fameExp = Chromatogram(db, Mdn35, Fames.Take(3), m => Math.Log((int)m));
-            Near(300000, RiChromatogram(db, fameExp, Math.Log(300000), "MDN35", "FAME", "Exp"));
-            var fameDead = Chromatogram(db, Mdn35, new[] { Marker.RT_C22ME, Marker.RT_C24ME, Marker.RT_C26ME }, m => m == Marker.RT_C22ME ? 21 : m == Marker.RT_C24ME ? 41 : 81);
-            Near((886620 + 948820) / 2.0, RiChromatogram(db, fameDead, 1 + Math.Sqrt(800), "MDN35", "FAME", "Kovac_delta"));
+            EveryFitting(db, Var5, "VAR5", "ALK", Alkanes, 100, 13, new[] { Marker.RT_C12, Marker.RT_C15, Marker.RT_C18 });
+            EveryFitting(db, Mdn35, "MDN35", "FAME", Fames, 10000, 50, new[] { Marker.RT_C22ME, Marker.RT_C24ME, Marker.RT_C26ME });
         }
     }
 
