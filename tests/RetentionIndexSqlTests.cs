@@ -94,6 +94,18 @@ public class RetentionIndexSqlTests
     }
 
     [Fact]
+    public void RiChromatogramPoly8ThroughNineAlkanesInterpolates()
+    {
+        using (var db = new Db())
+        {
+            var times = new[] { 3.512, 3.951, 4.790, 5.962, 6.405, 8.157, 13.571, 19.603, 28.366 };
+            var nine = Chromatogram(db, Var5, Alkanes, m => times[Array.IndexOf(Alkanes, m)]);
+            // the interpolating polynomial through the nine markers, from exact Lagrange interpolation
+            Assert.InRange(RiChromatogram(db, nine, 11.3, "VAR5", "ALK", "Poly8").Value, 1723.761, 1723.763);
+        }
+    }
+
+    [Fact]
     public void RiChromatogramWithoutAFit()
     {
         using (var db = new Db())

@@ -5,8 +5,8 @@ using System.Linq;
 namespace Fitting {
 	/// <summary>
 	/// Least-squares polynomial with the given number of coefficients, so its degree is one less.
-	/// The fit runs on x scaled to mean 0 and unit spread, and solves the normal equations by
-	/// Gaussian elimination with partial pivoting.
+	/// The fit runs on x scaled to mean 0 and unit spread, and solves the Vandermonde system by
+	/// Householder QR.
 	/// </summary>
 	public class Polynomial {
 		private readonly int coefficients;
@@ -50,35 +50,35 @@ namespace Fitting {
 			if (spread == 0.0) {
 				spread = 1.0;
 			}
-			// normal equations: sum z^(i+j) * c_j = sum y * z^i
-			var a = new double[coefficients, coefficients + 1];
-			foreach (var p in points) {
-				double z = (p.Key - mean) / spread;
-				for (int i = 0; i < coefficients; ++i) {
-					for (int j = 0; j < coefficients; ++j) {
-						a[i, j] += Math.Pow(z, i + j);
-					}
-					a[i, coefficients] += p.Value * Math.Pow(z, i);
+			// the Vandermonde matrix of z with y as its last column, brought to R by Householder reflections
+			var a = new double[points.Count, coefficients + 1];
+			for (int row = 0; row < points.Count; ++row) {
+				double z = (points[row].Key - mean) / spread;
+				for (int j = 0; j < coefficients; ++j) {
+					a[row, j] = Math.Pow(z, j);
 				}
+				a[row, coefficients] = points[row].Value;
 			}
 			for (int col = 0; col < coefficients; ++col) {
-				int pivot = col;
-				for (int row = col + 1; row < coefficients; ++row) {
-					if (Math.Abs(a[row, col]) > Math.Abs(a[pivot, col])) {
-						pivot = row;
+				double norm = 0.0;
+				for (int row = col; row < points.Count; ++row) {
+					norm += a[row, col] * a[row, col];
+				}
+				double alpha = a[col, col] > 0.0 ? -Math.Sqrt(norm) : Math.Sqrt(norm);
+				// the reflection's vector v is the column from the diagonal down, a[col, col] - alpha on the diagonal
+				double vv = 2.0 * (norm - alpha * a[col, col]);
+				a[col, col] -= alpha;
+				for (int k = col + 1; vv > 0.0 && k <= coefficients; ++k) {
+					double dot = 0.0;
+					for (int row = col; row < points.Count; ++row) {
+						dot += a[row, col] * a[row, k];
+					}
+					double factor = 2.0 * dot / vv;
+					for (int row = col; row < points.Count; ++row) {
+						a[row, k] -= factor * a[row, col];
 					}
 				}
-				for (int k = col; k <= coefficients; ++k) {
-					double swap = a[col, k];
-					a[col, k] = a[pivot, k];
-					a[pivot, k] = swap;
-				}
-				for (int row = col + 1; row < coefficients; ++row) {
-					double factor = a[row, col] / a[col, col];
-					for (int k = col; k <= coefficients; ++k) {
-						a[row, k] -= factor * a[col, k];
-					}
-				}
+				a[col, col] = alpha;
 			}
 			fitted = new double[coefficients];
 			for (int row = coefficients - 1; row >= 0; --row) {
