@@ -75,12 +75,15 @@ public class PictureTests
                 Assert.True(CountPixels(bitmap, Blue) > 0);
                 Assert.Equal(0, CountPixels(bitmap, Red));
             }
-            control.ShowSpectrum(new udtMassSpectra("73:1 147:0.4 300:0.2"), new udtMassSpectra("73:0.8 217:0.5"), true, true);
+            control.ShowSpectrum(new udtMassSpectra("73:1 100:0.3 147:0.4"), new udtMassSpectra("73:1 147:0.5 205:0.625"), true, true);
             using (var bitmap = control.GetBitmap())
             {
                 Assert.True(CountPixels(bitmap, Blue) > 0);
                 Assert.True(CountPixels(bitmap, Red) > 0);
                 Assert.True(CountPixels(bitmap, c => c.B < 60 && c.R > 200 && c.G > 200) > 0);
+                // the shaded range from 73 to 147 lies behind the bars: the head-only bar at 100 stays blue
+                var bar = ((ZedGraph.ZedGraphControl)control.Controls[1]).GraphPane.GeneralTransform(100, 0.15, ZedGraph.CoordType.AxisXYScale);
+                Assert.True(Blue(bitmap.GetPixel((int)bar.X, (int)bar.Y)));
             }
             control.UnZoom();
             control.ShowTitles = false;

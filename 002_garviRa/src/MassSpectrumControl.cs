@@ -138,7 +138,7 @@ namespace garviRa
             // X is in mass units, and the width is the end minus the start of the shared range.
             var box = new BoxObj(StartTime, 1, EndTime - StartTime, -2, Color.Empty, Color.FromArgb(250, 213, 191));
             box.Location.CoordinateFrame = CoordType.AxisXY2Scale;
-            box.ZOrder = ZOrder.D_BehindAxis;
+            box.ZOrder = ZOrder.E_BehindCurves;
             this.zedGraphControl.GraphPane.GraphObjList.Add(box);
         }
 
