@@ -32,6 +32,10 @@ public class LibraryTests
         Assert.Equal(1f, correlation[0, 0], 5);
         Assert.Equal(-1f, correlation[1, 0], 5);
         Assert.Equal(-1f, correlation[0, 1], 5);
+        // a constant vector has no spread: it correlates with none
+        var constant = new[] { data[0], new[] { 5f, 5f, 5f } };
+        Assert.Equal(new[] { 0f, 1f, 1f, 1f }, GmdMath.CosineDistance(2, i => constant[i]).Cast<float>().Select(d => (float)Math.Round(d, 5)));
+        Assert.Equal(new[] { 1f, 0f, 0f, 0f }, GmdMath.Correlate(2, i => constant[i], GmdMath.PearsonCorrelation).Cast<float>().Select(d => (float)Math.Round(d, 5)));
     }
 
     [Fact]

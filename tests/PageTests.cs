@@ -115,7 +115,7 @@ public class PageTests
             Assert.Equal(new[] { "rg3 cold leaves|Col-0|3702|rosette|PO:0000014|flowering|PO:0007616", "rg3 cold leaves|Col-0|3702|||flowering|PO:0007616" },
                 groups.Select(g => string.Join("|", g.Select(v => v.ToString()).ToArray())).OrderBy(g => g, StringComparer.Ordinal));
             var document = Rows((e, cb, s) => AlmedorXeml.GetXemlDocumentAsync(null, e, cb, s), new AlmedorXeml.XemlAsyncState { XemlId = xemlId, AsyncAlmedorConnectionString = cs }, s => ((AlmedorXeml.XemlAsyncState)s).cmd).Single();
-            Assert.Equal(new object[] { "Cold stress", "<xeml/>", 7L }, document);
+            Assert.Equal(new object[] { "Cold stress", 7L, "<xeml/>" }, document);
             Assert.Equal("Cold stress", Rows((e, cb, s) => AlmedorXeml.GetXemlNameAsync(null, e, cb, s), Tuple.Create(xemlId, cs), s => (SqlCommand)s).Single()[0]);
             Assert.Empty(Rows((e, cb, s) => AlmedorXeml.GetXemlNameAsync(null, e, cb, s), Tuple.Create(Guid.NewGuid(), cs), s => (SqlCommand)s));
         }
@@ -135,6 +135,10 @@ public class PageTests
         {
             var lib = new Library(db);
             string cs = db.ConnectionString;
+            Func<XDocument> chemSpiderExport = () => Page(cb => garviRa.XRefs.ChemSpider.Spectra4ChemSpiderSerialiser.StartRequest(null, cb, cs), ar =>
+                Xml(st => new garviRa.XRefs.ChemSpider.Spectra4ChemSpiderSerialiser().DoWork(st, ((AsyncState)ar.AsyncState).cmd.EndExecuteReader(ar))));
+            // no ChemSpider link yet: the entities are empty
+            Assert.Empty(chemSpiderExport().Root.Element("entities").Elements("entity"));
             db.Execute("INSERT INTO Mapping_Compound_Link (FK_Compound, FK_Link_repository, value) VALUES (@p0, 'KEGG', 'C00041'), (@p0, 'ChEBI ID', '16977'), (@p0, 'MapMan', '13.1.3'), (@p1, 'KEGG', 'C00037'), (@p2, 'ChemSpider ID', '5735')",
                 lib.Alanine, lib.Glycine, lib.Metabolite);
             foreach (var xref in new[] { Tuple.Create(XRefDestination.KEGG_Compound, "KeggHit", "KEGG", "C00041"), Tuple.Create(XRefDestination.ChEBI, "ChEbiHit", "ChEBI", "16977"), Tuple.Create(XRefDestination.MapMan, "MapManHit", "MapMan", "13.1.3") })
@@ -155,9 +159,7 @@ public class PageTests
                 Xml(st => new garviRa.XRefs.KEGG.HitXmlSerialiserKEGG().DoWork(st, ((HitXmlSerialiserBase.RssAsyncState)ar.AsyncState).cmd.EndExecuteReader(ar), XRefDestination.KEGG_Compound)));
             Assert.Equal(new[] { "50:C00037", "50:C00041" }, partial.Root.Elements().Select(h => h.Element("matchScore").Value + ":" + h.Element("KEGG").Value).OrderBy(h => h));
 
-            var chemSpider = Page(cb => garviRa.XRefs.ChemSpider.Spectra4ChemSpiderSerialiser.StartRequest(null, cb, cs), ar =>
-                Xml(st => new garviRa.XRefs.ChemSpider.Spectra4ChemSpiderSerialiser().DoWork(st, ((AsyncState)ar.AsyncState).cmd.EndExecuteReader(ar))));
-            var entity = Assert.Single(chemSpider.Root.Element("entities").Elements("entity"));
+            var entity = Assert.Single(chemSpiderExport().Root.Element("entities").Elements("entity"));
             Assert.Equal("5735", entity.Element("ChemSpider_id").Value);
             var link = Assert.Single(entity.Element("xrefs").Elements("xref"));
             Assert.Equal(lib.First.ToString(), link.Element("link_id").Value);

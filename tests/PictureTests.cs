@@ -85,6 +85,10 @@ public class PictureTests
                 var bar = ((ZedGraph.ZedGraphControl)control.Controls[1]).GraphPane.GeneralTransform(100, 0.15, ZedGraph.CoordType.AxisXYScale);
                 Assert.True(Blue(bitmap.GetPixel((int)bar.X, (int)bar.Y)));
             }
+            // without a head or a positive peak there is nothing to mark or shade
+            control.ShowSpectrum(null, new udtMassSpectra("73:1"), true, true);
+            Assert.Equal("no mass spectrum available", ((ZedGraph.ZedGraphControl)control.Controls[1]).GraphPane.Title.Text);
+            control.ShowSpectrum(new udtMassSpectra("73:0"), new udtMassSpectra("73:1"), true, true);
             control.UnZoom();
             control.ShowTitles = false;
             Assert.False(control.ShowTitles);

@@ -191,6 +191,8 @@ public class RetentionIndexSqlTests
             Near(550000, Ri(db, "SELECT dbo.RiAnalyte_Predicted(@p0, 'MDN35', 'FAME', 'Poly1')", target));
             Assert.Null(Ri(db, "SELECT dbo.RiAnalyte_Predicted(@p0, 'VAR5', 'FAME', 'Poly1')", target));
             Assert.Null(Ri(db, "SELECT dbo.RiAnalyte_Predicted(@p0, 'MDN35', 'ALK', 'Poly1')", target));
+            // an analyte without an RI of any source method has nothing to predict from
+            Assert.Null(Ri(db, "SELECT dbo.RiAnalyte_Predicted(@p0, 'VAR5', 'ALK', 'Poly1')", Analyte(db, "A000013", 1)));
             Assert.ThrowsAny<Exception>(() => Ri(db, "SELECT dbo.RiAnalyte_Predicted(@p0, 'VAR5', 'ALK', 'Spline')", target));
         }
     }
@@ -203,6 +205,7 @@ public class RetentionIndexSqlTests
             Guid measured, target = PredictionFixture(db, out measured);
             Near(1300, Ri(db, "SELECT dbo.RiAnalyte(@p0, 'VAR5', 'ALK', 'Poly1')", measured));
             Near(1400, Ri(db, "SELECT dbo.RiAnalyte(@p0, 'VAR5', 'ALK', 'Poly1')", target));
+            Assert.Null(Ri(db, "SELECT dbo.RiAnalyte(@p0, 'MDN35', 'FAME', 'Poly1')", Analyte(db, "A000013", 1)));
         }
     }
 

@@ -18,7 +18,9 @@ public class SpectrumDbTests
             Assert.Null(GmdSpectrum.GetSpectrum(lib.Proprietary, cs));
             Assert.Equal("73:100 102:50", SpectrumTests.Peaks(GmdSpectrum.GetSpectrum(lib.Proprietary, true, cs)));
             Assert.Equal(lib.Alanine, GmdSpectrum.GetAnalyteId(lib.First, cs));
+            Assert.Null(GmdSpectrum.GetAnalyteId(Guid.NewGuid(), cs));
             Assert.Equal("A123456-2-3", GmdSpectrum.QuadName(lib.First, cs));
+            Assert.Equal("na", GmdSpectrum.QuadName(Guid.NewGuid(), cs));
             Assert.Equal("Alanine", GmdSpectrum.GetCompoundName(lib.First, cs));
             Assert.Equal("na", GmdSpectrum.GetCompoundName(Guid.NewGuid(), cs));
             Assert.Equal("VAR5", GmdSpectrum.GetMethod(lib.First, cs));

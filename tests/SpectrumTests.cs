@@ -32,6 +32,20 @@ public class SpectrumTests
         Assert.Equal("no spectra (null)", new udtMassSpectra().ToString());
         Assert.Equal("100:1 150:2 " + Environment.NewLine, Spectrum("100:1 150:2").ToMspString());
         Assert.Equal("0x0000C8420000803F", Spectrum("100:1").hexSpectrum().Value);
+        Assert.Equal("100:1500 150:0.002", Peaks(Spectrum("100:1.5e+3 150:2.0E-3")));
+        // the text forms read back alike whatever the culture
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try
+        {
+            Assert.Equal("100.5:1.25", Spectrum("100.5:1.25").ToString());
+            Assert.Equal("100.5:1.25 " + Environment.NewLine, Spectrum("100.5:1.25").ToMspString());
+            Assert.Equal("0.5,0", Spectrum("100:0.5").nominalIntensitys(100, 101));
+        }
+        finally
+        {
+            System.Globalization.CultureInfo.CurrentCulture = culture;
+        }
     }
 
     [Fact]

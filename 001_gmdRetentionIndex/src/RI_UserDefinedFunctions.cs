@@ -515,7 +515,7 @@ ORDER BY v.score";
 					}
 				}
 				// flag stays 0 when no method matched, because 0 is not a member of the enum. In
-				// that case SqlCommand still holds the last scalar query, so it is not null.
+				// that case sql stays empty and the result is NULL.
 				if (flag != 0) {
 					sql = @"
                     with 
@@ -572,9 +572,9 @@ ORDER BY v.score";
 			} else {
 				throw new NotImplementedException("should never be reached!!!!");	
 			}
-			// When no source method matched, this command is the last scalar query. Its single row
-			// holds one NULL column, and GetDouble will throw on that row.
-			if (SqlCommand != null) {
+			// When no source method matched, sql is still empty and SqlCommand is only the last
+			// scalar query, so nothing is fitted and the result stays NULL.
+			if (sql != string.Empty) {
 				var rdr = SqlCommand.ExecuteReader();
 				if (!rdr.HasRows) {
 					rdr.Close();

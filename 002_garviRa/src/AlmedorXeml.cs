@@ -218,14 +218,15 @@ WHERE        (xeml.[Document].XemlId = @XemlId) AND (xeml.ObservationPoint.Id = 
         }
 
         /// <summary>
-        /// Selects name, the xeml content and its byte length. The length lets the callback size a
-        /// buffer before streaming the content under SequentialAccess.
+        /// Selects name, the byte length of the xeml content and the content. The length comes
+        /// first, so the callback can size a buffer before streaming the content under
+        /// SequentialAccess.
         /// </summary>
         public static IAsyncResult GetXemlDocumentAsync(object sender, EventArgs e, AsyncCallback callback, object state)
         {
             XemlAsyncState p = (XemlAsyncState)state;
             string sql =
-                @"SELECT name, xeml, DATALENGTH(xeml) from xeml.Document where XemlId = @XemlId";
+                @"SELECT name, DATALENGTH(xeml), xeml from xeml.Document where XemlId = @XemlId";
                 
             
             p.cmd = new SqlCommand(sql, new SqlConnection(p.AsyncAlmedorConnectionString));

@@ -82,21 +82,21 @@ namespace garviRa
                     }
                 }
 
-                // A constant vector has a standard deviation of zero, so the division yields NaN
-                // or infinity.
+                // A constant vector has a standard deviation of zero; it stays all zero, so its
+                // distance to every vector, itself included, is 1.
                 var std = l.StdDev(avg);
                 for (int j = 0; j < l.Count; j++)
                 {
                     // Each vector is centred and scaled before normalising; after the unit-length
                     // step the dot product is the cosine similarity.
-                    l[j] = Convert.ToSingle((l[j] - avg) / std);
+                    l[j] = Convert.ToSingle(std > 0 ? (l[j] - avg) / std : 0);
                 }
 
                 // This done to remove length effects
                 var l_norm = Math.Sqrt(l.Sum(x => Math.Pow(x, 2)));
                 for (int j = 0; j < l.Count; j++)
                 {
-                    l[j] = Convert.ToSingle(l[j] / l_norm);
+                    l[j] = Convert.ToSingle(l_norm > 0 ? l[j] / l_norm : 0);
                 }
 
                 // Dictionary is not thread-safe; the lock serialises inserts from the parallel
@@ -257,11 +257,12 @@ namespace garviRa
                     }
                 }
 
+                // A constant vector stays all zero, which correlates with none.
                 var std = l.StdDev(avg);
                 j = 0;
                 for (; j < l.Count; j++)
                 {
-                    l[j] = Convert.ToSingle((l[j] - avg) / std);
+                    l[j] = Convert.ToSingle(std > 0 ? (l[j] - avg) / std : 0);
                 }
 
                 lock (sync)

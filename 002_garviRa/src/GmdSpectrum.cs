@@ -55,8 +55,8 @@ namespace garviRa
 
         public static byte[] GetPngPicture(udtMassSpectra spectrum, int Width, int Height, string title)
         {
-            // Zero-intensity peaks are removed before drawing.
-            using (MassSpectrumControl msc = new MassSpectrumControl(spectrum.removePeaksWithZerointensity(), Width, Height, title))
+            // Zero-intensity peaks are removed before drawing; a missing spectrum leaves an empty chart.
+            using (MassSpectrumControl msc = new MassSpectrumControl(spectrum?.removePeaksWithZerointensity(), Width, Height, title))
             {
                 return GetPngPicture(msc);
             }
@@ -101,8 +101,8 @@ namespace garviRa
                     comm.Connection.Open();
                     comm.Transaction = comm.Connection.BeginTransaction(IsolationLevel.ReadUncommitted);
 
-                    // The first row's id is used when several spectra match.
-                    SpectrumId = (Guid)comm.ExecuteScalar();
+                    // The first row's id is used when several spectra match, Guid.Empty when none does.
+                    SpectrumId = comm.ExecuteScalar() as Guid? ?? Guid.Empty;
                 }
                 catch { throw; }
                 finally
@@ -213,8 +213,8 @@ namespace garviRa
                     comm.Transaction = comm.Connection.BeginTransaction(IsolationLevel.ReadUncommitted);
 
                     comm.Parameters["@spectrum"].Value = SpectrumId;
-                    // The scalar is cast straight to Guid.
-                    id = (Guid)comm.ExecuteScalar();
+                    // No row or a NULL analyte gives null.
+                    id = comm.ExecuteScalar() as Guid?;
                 }
                 catch
                 { throw; }
@@ -375,13 +375,13 @@ namespace garviRa
                 comm.Parameters.AddWithValue("@spectrumID", SpectrumId);
                 string ret = string.Empty;
                 Object o = comm.ExecuteScalar();
-                if (o != null)
+                if (o != null && o != DBNull.Value)
                 {
                     ret = (string)o;
                 }
                 else
                 {
-                    // A null scalar (no row) is reported as "na".
+                    // A null scalar (no row) or a NULL title is reported as "na".
                     ret = "na";
                 }
                 return ret;

@@ -121,6 +121,12 @@ namespace garviRa
         {
             ShowSpectrum(spectrumHead, spectrumTail);
 
+            // Without a head there is nothing to mark; ShowSpectrum has titled the chart.
+            if (spectrumHead == null)
+            {
+                return;
+            }
+
             if (MarkMatchingPeaks)
             {
                 this.MarkMatchingPeaks(spectrumHead, spectrumTail);
@@ -132,6 +138,10 @@ namespace garviRa
             }
 
             //mark from the first non-zero intensity data point of both spectra to the last one
+            if (!spectrumHead.Any(x => x.Value > 0) || !spectrumTail.Any(x => x.Value > 0))
+            {
+                return;
+            }
             double StartTime = Math.Max(spectrumHead.First(x => x.Value > 0).Key, spectrumTail.First(x => x.Value > 0).Key);
             double EndTime = Math.Min(spectrumHead.Last(x => x.Value > 0).Key, spectrumTail.Last(x => x.Value > 0).Key);
 
@@ -253,7 +263,7 @@ namespace garviRa
         {
             get
             {
-                return this.zedGraphControl.BackColor;
+                return this.zedGraphControl.GraphPane.Chart.Fill.Color;
             }
 
             set

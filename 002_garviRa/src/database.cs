@@ -14,8 +14,7 @@ namespace garviRa
         }
 
         /// <summary>
-        /// Any error while writing rows is swallowed, so a failed export leaves a partial file with
-        /// no signal to the caller.
+        /// An error while writing rows is passed on to the caller.
         /// </summary>
         public static void DataTable2CSV(System.Data.DataTable table, string filename, string sepChar)
         {
@@ -23,6 +22,7 @@ namespace garviRa
                 try {
                     DataTable2CSV(table, writer, sepChar);
                 } catch (Exception) {
+                    throw;
                 } finally {
                     if (writer != null) writer.Close();
                 }

@@ -101,7 +101,7 @@ public class spectraAverage : spectraAverage_BASE
     IsInvariantToDuplicates = false, 
     IsInvariantToOrder = false,
     IsNullIfEmpty = true,
-    MaxByteSize = 8000)]
+    MaxByteSize = -1)]
 public struct udtMassSpectraAggregatePeakWise : IBinarySerialize
 {
    private List<Guid> spectraIDs;
@@ -186,8 +186,8 @@ public struct udtMassSpectraAggregatePeakWise : IBinarySerialize
 
    public void Write(BinaryWriter w)
    {
-      // Each GUID takes 16 raw bytes with no length prefix. With an 8000-byte limit this caps the
-      // state at 500 identifiers.
+      // Each GUID takes 16 raw bytes with no length prefix. MaxByteSize -1 lets the state grow
+      // past 8000 bytes, beyond 500 identifiers.
       foreach(Guid id in this.spectraIDs)
          w.Write(id.ToByteArray());
    }

@@ -100,7 +100,7 @@ public class udtMassSpectra : SortedDictionary<float, float>, INullable, IBinary
     public udtMassSpectra(MatchCollection matches) : this(matches.OfType<Match>()) {}
 
     public udtMassSpectra(IEnumerable<Match> matches) :
-        this(matches.Select(m => Single.Parse(m.Value, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture))) {}
+        this(matches.Select(m => Single.Parse(m.Value, NumberStyles.AllowDecimalPoint | NumberStyles.AllowExponent, CultureInfo.InvariantCulture))) {}
 
     // ctor with arrays of m/z and intnsities (doubles, 8byte) Base64-encoded
     public udtMassSpectra(string str64_moz, string str64_int) :
@@ -110,8 +110,8 @@ public class udtMassSpectra : SortedDictionary<float, float>, INullable, IBinary
     public static MatchCollection splitpeaks(string s)
     {
         // The regex takes unsigned numbers only, so any other character acts as a separator. ':',
-        // '-' and '|' are blanked first.
-        string str = Regex.Replace(s, @"[:\-|]", " ").Trim();
+        // '|' and a '-' that is not an exponent's sign are blanked first.
+        string str = Regex.Replace(s, @"[:|]|(?<![eE])-", " ").Trim();
         var r = new Regex(@"\d+(\.\d+([eE][\-\+]\d+)?)?", RegexOptions.Compiled);
         return r.Matches(str);
     }
@@ -505,9 +505,9 @@ public class udtMassSpectra : SortedDictionary<float, float>, INullable, IBinary
         foreach (var massSpectraMass in this.Keys)
         {
             float current = massSpectraMass;
-            // Both numbers are formatted in the current culture, with up to ten intensity decimals
-            // and trailing zeros dropped.
-            s.AppendFormat(@"{0}:{1} ", current, this[current].ToString("0.##########"));
+            // Both numbers are formatted in the invariant culture, which the parsers read, with up
+            // to ten intensity decimals and trailing zeros dropped.
+            s.AppendFormat(CultureInfo.InvariantCulture, @"{0}:{1} ", current, this[current].ToString("0.##########", CultureInfo.InvariantCulture));
         }
         if (s.Length > 0)
             s.Remove(s.Length - 1, 1);
@@ -521,7 +521,7 @@ public class udtMassSpectra : SortedDictionary<float, float>, INullable, IBinary
         foreach (var peak in this)
         {
             i++;
-            sb.AppendFormat("{0}:{1} ", peak.Key, peak.Value.ToString("0.##########"));
+            sb.AppendFormat(CultureInfo.InvariantCulture, "{0}:{1} ", peak.Key, peak.Value.ToString("0.##########", CultureInfo.InvariantCulture));
             // Five pairs per line, each line ending in a newline. An empty spectrum gives an empty
             // string.
             if (i%5==0)
@@ -781,9 +781,9 @@ public class udtMassSpectra : SortedDictionary<float, float>, INullable, IBinary
         {
             var temp = (float) 0;
             // The int is converted to a float key, so only whole-number masses are found. Missing
-            // ones print as 0 in the current culture.
+            // ones print as 0, in the invariant culture so that no decimal comma meets a separator.
             TryGetValue(i, out temp);
-            s.AppendFormat(@"{0},", temp);
+            s.AppendFormat(CultureInfo.InvariantCulture, @"{0},", temp);
         }
         if (s.Length > 0)
             s.Remove(s.Length - 1, 1);    //remove last 

@@ -12,7 +12,7 @@ namespace garviRa.XRefs.ChemSpider
         /// <summary>
         /// ChemSpider ID
         /// </summary>
-        [XmlElement("ChEBI", Order = 1)]
+        [XmlElement("ChemSpider", Order = 1)]
         public int ChemSpiderID;
 
         /// <summary>

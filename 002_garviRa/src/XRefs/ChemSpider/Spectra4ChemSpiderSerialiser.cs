@@ -12,7 +12,7 @@ namespace garviRa.XRefs.ChemSpider
 
         static Spectra4ChemSpiderSerialiser()
         {
-            Serializer = new XmlSerializer(typeof(Spectra4ChemSpiderSerialiser));
+            Serializer = new XmlSerializer(typeof(Spectra4ChemSpider));
         }
 
         /// <summary>
@@ -54,6 +54,7 @@ namespace garviRa.XRefs.ChemSpider
             }
             catch (Exception)
             {
+                conn.Close();
                 throw;
             }
 
@@ -85,7 +86,7 @@ namespace garviRa.XRefs.ChemSpider
                 IEnumerator<Spectra4ChemSpider> enumerator = GetSpectra(reader).GetEnumerator();
 
                 // This is only a placeholder and is replaced by the first row's ID before any
-                // comparison.
+                // comparison. It stays when there are no rows, and then no entity is open.
                 int currentChemSpiderID = int.MinValue;
                 bool br = enumerator.MoveNext();
 
@@ -117,7 +118,8 @@ namespace garviRa.XRefs.ChemSpider
                     br = enumerator.MoveNext();
                 }
                 // close last entry
-                WriteEntityPostamble(xmlWriter);
+                if (currentChemSpiderID != int.MinValue)
+                    WriteEntityPostamble(xmlWriter);
 
                 // tail
                 xmlWriter.WriteEndElement();//entities
