@@ -191,7 +191,7 @@ public class PageTests
         {
             new Library(db);
             Assert.Equal(RetentionIndexSqlTests.Var5, gmdGcMethod.GetGcMethodCode("VAR5", db.ConnectionString));
-            Assert.Throws<NullReferenceException>(() => gmdGcMethod.GetGcMethodCode("DB1", db.ConnectionString));
+            Assert.Equal(Guid.Empty, gmdGcMethod.GetGcMethodCode("DB1", db.ConnectionString));
             Assert.Equal(new[] { Tuple.Create(RetentionIndexSqlTests.Mdn35, "MDN35"), Tuple.Create(RetentionIndexSqlTests.Var5, "VAR5") }, gmdGcMethod.GetAllGcMethods(db.ConnectionString));
             Guid tagList = Guid.NewGuid();
             db.Execute("INSERT INTO tf.TagList (id, name) VALUES (@p0, 'amino acids')", tagList);

@@ -23,10 +23,9 @@ namespace garviRa
                     try
                     {
                         cmd.Connection.Open();
-                        // ExecuteScalar returns null when no row matches the code, and the
-                        // unboxing cast then throws NullReferenceException; if several rows match,
+                        // Guid.Empty when no row matches the code; if several rows match,
                         // only the first row's id is returned.
-                        return (Guid)cmd.ExecuteScalar();                    
+                        return cmd.ExecuteScalar() as Guid? ?? Guid.Empty;                    
                     }
                     catch (Exception)
                     {
